@@ -28,6 +28,10 @@ namespace Valrira.Bugslayer.Asserting
             var stackTraceBuilder = new System.Text.StringBuilder();
             for (int i = 0; i < elementsToTake; i++)
             {
+                if (i > 0)
+                {
+                    stackTraceBuilder.Append('\n');
+                }
                 stackTraceBuilder.Append(traceLines[i]);
             }
 

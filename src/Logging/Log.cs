@@ -55,7 +55,7 @@ namespace Valrira.Bugslayer.Logging
     /// </summary>
     public static class Log
     {
-        internal static class LogInitializer
+        public static class LogInitializer
         {
             private const string LOG4NET_CONFIG_FILE = "Valrira.Bugslayer.log4net.xml";
 
