@@ -9,7 +9,7 @@ namespace Valrira.Bugslayer.Tests
 {
     /// <summary>
     /// Configuration runs once per AppDomain, so each case logs from a new domain whose base
-    /// directory is a new folder holding the assemblies.
+    /// directory is a temporary folder holding the assemblies.
     /// </summary>
     public class ConfigurationTests
     {
