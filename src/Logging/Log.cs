@@ -29,9 +29,8 @@ namespace Valrira.Bugslayer.Logging
                 string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 if (value.StartsWith("~"))
                 {
-                    // Replace swaps every "~" in the value for the folder path, not just the
-                    // leading one.
-                    base.File = value.Replace("~", appDataPath);
+                    // Only the leading "~" is swapped for the folder path.
+                    base.File = appDataPath + value.Substring(1);
 
                     // The folder is created first so the appender can open the file when it
                     // activates.

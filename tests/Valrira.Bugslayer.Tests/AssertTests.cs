@@ -53,6 +53,8 @@ namespace Valrira.Bugslayer.Tests
             Check.Equal(3, 3, "same");
             var e = Assert.Throws<EqualException>(() => Check.Equal(new[] { 1, 2 }, null, "differ"));
             Assert.Equal("differ" + Environment.NewLine + "Expected: System.Int32[] { 1, 2 }" + Environment.NewLine + "Actual:   (null)", e.Message);
+            e = Assert.Throws<EqualException>(() => Check.Equal(new[] { "a", null }, new[] { "a", "b" }, "null item"));
+            Assert.Contains("Expected: System.String[] { a, (null) }", e.Message);
         }
 
         [Fact]

@@ -83,7 +83,7 @@ namespace Valrira.Bugslayer.Asserting.Exceptions
 
         /// <summary>
         /// Arrays are expanded one level, e.g. an int array {1, 2} becomes "System.Int32[] { 1, 2
-        /// }". Other values use ToString.
+        /// }", and a null item prints "(null)". Other values use ToString.
         /// </summary>
         private static string ConvertToString(object value)
         {
@@ -94,7 +94,7 @@ namespace Valrira.Bugslayer.Asserting.Exceptions
 
             foreach (var v in a)
             {
-                sa.Add(v.ToString());
+                sa.Add(v == null ? "(null)" : v.ToString());
             }
             return value.GetType().FullName + " { " + String.Join(", ", sa.ToArray()) + " }";
         }
