@@ -8,7 +8,6 @@ using System.Text;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
-using log4net.Repository;
 
 namespace Valrira.Bugslayer.Logging
 {
@@ -119,7 +118,7 @@ namespace Valrira.Bugslayer.Logging
             /// </summary>
             public static void Initialize(string logDirectory)
             {
-                var hierarchy = (ILoggerRepository)LogManager.GetRepository();
+                var hierarchy = LogManager.GetRepository();
                 var appenders = hierarchy.GetAppenders();
 
                 
