@@ -228,7 +228,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsDebugEnabled)
@@ -241,7 +240,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             // The Func overloads build the message only when the level is enabled.
@@ -254,7 +252,6 @@ namespace Valrira.Bugslayer.Logging
         static IDisposable TraceOperationImpl(object operation)
         {
             LogInitializer.Configure();
-            StackFrame sf = new StackFrame(2, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             // The indent is captured before the increment, so the entry and exit lines line up at
@@ -312,7 +309,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsInfoEnabled)
@@ -325,7 +321,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsInfoEnabled)
@@ -378,7 +373,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsInfoEnabled)
@@ -393,7 +387,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsInfoEnabled)
@@ -406,7 +399,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsErrorEnabled)
@@ -419,7 +411,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsErrorEnabled)
@@ -432,7 +423,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsErrorEnabled)
@@ -446,7 +436,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsErrorEnabled)
@@ -459,7 +448,6 @@ namespace Valrira.Bugslayer.Logging
         {
             LogInitializer.Configure();
 
-            StackFrame sf = new StackFrame(1, true);
             string loggerName = getLoggerName();
             ILog log = LogManager.GetLogger(loggerName);
             if (log.IsErrorEnabled)
